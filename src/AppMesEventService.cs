@@ -117,9 +117,9 @@ namespace com.rallarex.working
                             }
 
                         }
-                        catch
+                        catch (Exception E)
                         {
-                            LOG.debug("submittype.file_url={0},发生错误", submittype.file_url);
+                            LOG.debug("submittype.file_url={0},发生错误,{1}", submittype.file_url, E.ToString());
                         }
                     }
                     json = YwJson.ToJson(EventMsg);
@@ -205,7 +205,8 @@ namespace com.rallarex.working
                 if (result.Contains("Content-Type"))
                 {
                     result = result.Substring(result.IndexOf("Content-Type"), result.Length - result.IndexOf("Content-Type"));
-                    result = result.Substring(result.IndexOf("/") + 1, result.IndexOf(";") - result.IndexOf("/") - 1);
+                    result = result.Split(';', '\r', '\n')[0];
+                    result = result.Substring(result.IndexOf("/") + 1);
                     if (result.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                     {
                         LOG.debug("文件类型无效,{0}", result);

@@ -80,7 +80,7 @@ public static class AppServer
                 return;
             }
             new FileExtensionContentTypeProvider().TryGetContentType(path, out string type);
-            context.Response.ContentType = (type ?? "application/octet-stream") + "; charset=UTF-8";
+            context.Response.ContentType = type ?? "application/octet-stream";
             await context.Response.SendFileAsync(path);
         });
         app.StartAsync().Wait();
