@@ -25,7 +25,7 @@ namespace com.rallarex.working
         private string AppServerUrl;
         private string AppSendMsg;
         private string AppPostFile;
-        private string SavaPath;
+        private string SavePath;
         private int IsConnectNum = 0;
 
         public AppMesEventService()
@@ -36,7 +36,7 @@ namespace com.rallarex.working
             AppServerUrl = MesContext.Get_ConfigValue("AppServerUrl");
             AppSendMsg = MesContext.Get_ConfigValue("AppSendMsg");
             AppPostFile = MesContext.Get_ConfigValue("AppPostFile");
-            SavaPath = AppEngine.GetRootDir() + MesContext.Get_ConfigValue("AppSavePath");
+            SavePath = AppEngine.GetRootDir() + MesContext.Get_ConfigValue("AppSavePath");
             if (ws == null)
             {
                 ws = new WebSocket(MesContext.Get_ConfigValue("AppWebSocket"));
@@ -144,7 +144,7 @@ namespace com.rallarex.working
             string AppFilePath = "";
             if (pkgID.Contains("http"))
             {
-                AppFilePath = YwHttpWorker.DownloadFile(pkgID, SavaPath);
+                AppFilePath = YwHttpWorker.DownloadFile(pkgID, SavePath);
                 if (File.Exists(AppFilePath))
                 {
                     //为httpresponse解析Content-Type获取文件类型
@@ -160,7 +160,7 @@ namespace com.rallarex.working
             }
             else
             {
-                AppFilePath = YwHttpWorker.DownloadFile(AppServerUrl + AppDownLoadURI + pkgID, SavaPath);
+                AppFilePath = YwHttpWorker.DownloadFile(AppServerUrl + AppDownLoadURI + pkgID, SavePath);
             }
             LOG.debug("已下载文件地址 AppFilePath={0}", AppFilePath);
             if (!File.Exists(AppFilePath))
@@ -198,9 +198,9 @@ namespace com.rallarex.working
             {
                 client = new HttpClient();
                 Uri myUri = new Uri(url);
-                var pramdata = new List<KeyValuePair<string, string>>();
-                pramdata.Add(new KeyValuePair<string, string>("szUserAgent", MesEngine.Get_szUserAgent()));
-                var response = client.PostAsync(myUri, new FormUrlEncodedContent(pramdata)).Result;
+                var formData = new List<KeyValuePair<string, string>>();
+                formData.Add(new KeyValuePair<string, string>("szUserAgent", MesEngine.Get_szUserAgent()));
+                var response = client.PostAsync(myUri, new FormUrlEncodedContent(formData)).Result;
                 string result = response.ToString();
                 if (result.Contains("Content-Type"))
                 {
@@ -231,9 +231,9 @@ namespace com.rallarex.working
         /// <summary>
         ///   webSocket错误信息
         /// </summary>
-        /// <param name="dender"></param>
+        /// <param name="sender"></param>
         /// <param name="e"></param>
-        public void OnWebSocketErrorEvent(Object dender, WebSocketSharp.ErrorEventArgs e)
+        public void OnWebSocketErrorEvent(Object sender, WebSocketSharp.ErrorEventArgs e)
         {
             LOG.debug("AppWebSocket 发生错误 {0}", e.Message);
             Reconnect();
