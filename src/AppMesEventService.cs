@@ -17,7 +17,7 @@ namespace com.rallarex.working
         private static Log LOG = LogFactory.getLog<AppMesEventService>(typeof(AppMesEventService));
         private static readonly object Lock = new object();
         private WebSocket ws = null;
-        private bool stayRun = false;
+        private bool helloReceived = false;
         private bool IsConnect = false;
         private string CoreServerURI;
         private string YumPkg;
@@ -26,7 +26,7 @@ namespace com.rallarex.working
         private string AppSendMsg;
         private string AppPostFile;
         private string SavePath;
-        private int IsConnectNum = 0;
+        private int missedHeartBeats = 0;
 
         public AppMesEventService()
         {
@@ -130,7 +130,7 @@ namespace com.rallarex.working
             }
             else
             {
-                stayRun = true;
+                helloReceived = true;
             }
         }
 
@@ -249,16 +249,16 @@ namespace com.rallarex.working
                         LOG.debug("AppWebSocket心跳线程已启动...");
                         while (true)
                         {
-                            if (stayRun)
+                            if (helloReceived)
                             {
-                                IsConnectNum = 0;
-                                stayRun = false;
+                                missedHeartBeats = 0;
+                                helloReceived = false;
                             }
                             else
                             {
-                                IsConnectNum++;
+                                missedHeartBeats++;
                             }
-                            if (IsConnectNum >= 5)
+                            if (missedHeartBeats >= 5)
                             {
                                 LOG.debug("AppWebSocket没有接受到hello ,5次 ");
                                 Reconnect();
@@ -281,7 +281,7 @@ namespace com.rallarex.working
             lock (Lock)
             {
                 LOG.debug("AppWebSocket 重连");
-                IsConnectNum = 0;
+                missedHeartBeats = 0;
                 try
                 {
                     if (ws != null)
@@ -290,7 +290,7 @@ namespace com.rallarex.working
                         ws.Connect();
                         ws.Send("9392");
                         IsConnect = true;
-                        stayRun = true;
+                        helloReceived = true;
                     }
                 }
                 catch (Exception)
