@@ -197,14 +197,13 @@ namespace com.rallarex.working
             try
             {
                 client = new HttpClient();
-                Uri myUri = new Uri(url);
                 var formData = new List<KeyValuePair<string, string>>();
                 formData.Add(new KeyValuePair<string, string>("szUserAgent", MesEngine.Get_szUserAgent()));
-                var response = client.PostAsync(myUri, new FormUrlEncodedContent(formData)).Result;
+                var response = client.PostAsync(new Uri(url), new FormUrlEncodedContent(formData)).Result;
                 string result = response.ToString();
                 if (result.Contains("Content-Type"))
                 {
-                    result = result.Substring(result.IndexOf("Content-Type"), result.Length - result.IndexOf("Content-Type"));
+                    result = result.Substring(result.IndexOf("Content-Type"));
                     result = result.Split(';', '\r', '\n')[0];
                     result = result.Substring(result.IndexOf("/") + 1);
                     if (result.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
@@ -218,7 +217,7 @@ namespace com.rallarex.working
             }
             catch (Exception e)
             {
-                LOG.debug("获取文件类型出错,{0}", e.Message.ToString());
+                LOG.debug("获取文件类型出错,{0}", e.Message);
             }finally{
                 if (client != null)
                 {
@@ -244,7 +243,7 @@ namespace com.rallarex.working
         /// </summary>
         public void StartWebSocketHeartBeatThread()
         {
-                new Thread(new ThreadStart(() =>
+                new Thread(() =>
                     {
                         LOG.debug("AppWebSocket心跳线程已启动...");
                         while (true)
@@ -266,7 +265,7 @@ namespace com.rallarex.working
                             Thread.Sleep(15000);
                         }
 
-                    }))
+                    })
                 {
                     Name = "HeartBeat WebSocket APP",
                     IsBackground = true
